@@ -6,5 +6,5 @@ public enum AppSection
     /// <summary>
     /// Members are numbered implicitly from zero, so reordering or inserting renumbers them.
     /// </summary>
-    Quotes, Customers, Materials, Machines, PostProcesses, Company, Setup, License, About
+    Quotes, Customers, Materials, Machines, PostProcesses, Company, Setup, License, About, Help
 }

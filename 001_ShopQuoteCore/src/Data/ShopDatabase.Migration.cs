@@ -1,0 +1,8 @@
+namespace ShopQuote.Core.Data;
+
+public sealed partial class ShopDatabase
+{
+    void MigrateQuoteLines()
+    {
+    }
+}
