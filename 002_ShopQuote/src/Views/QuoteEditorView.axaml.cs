@@ -21,7 +21,7 @@ public partial class QuoteEditorView : UserControl
 
     /// <summary>
     /// Builds one step row. Its bindings name no source, so they read the inherited DataContext,
-    /// which must expose ProcessSummary, EditProcessCommand and CanEditProcess.
+    /// the DraftStepRow with its Label, EditCommand and CanEdit.
     /// </summary>
     private static Control BuildProcessRow()
     {
@@ -34,7 +34,7 @@ public partial class QuoteEditorView : UserControl
 
         var summary = new TextBlock();
         row.Children.Add(summary);
-        summary.Bind(TextBlock.TextProperty, new Binding("ProcessSummary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("Label"));
         summary.VerticalAlignment = VerticalAlignment.Center;
         summary.TextWrapping = TextWrapping.Wrap;
         // ARGB value with full alpha.
@@ -43,10 +43,10 @@ public partial class QuoteEditorView : UserControl
         var editButton = new Button();
         row.Children.Add(editButton);
         editButton.Classes.Add("link");
-        editButton.Bind(Button.CommandProperty, new Binding("EditProcessCommand"));
-        // When CanEditProcess is false the link is hidden and cannot be clicked, whatever the
+        editButton.Bind(Button.CommandProperty, new Binding("EditCommand"));
+        // When CanEdit is false the link is hidden and cannot be clicked, whatever the
         // command reports.
-        editButton.Bind(IsVisibleProperty, new Binding("CanEditProcess"));
+        editButton.Bind(IsVisibleProperty, new Binding("CanEdit"));
         editButton.VerticalAlignment = VerticalAlignment.Center;
         editButton.Content = new TextBlock
         {

@@ -34,10 +34,10 @@ namespace ShopQuote.Views
 
         private static Control BuildHeader()
         {
-            var allQuotes = CommandButton("All quotes", "ShowQuoteListCommand", "primary");
+            var allQuotes = CommandButton("All quotes", "BackCommand", "primary");
             allQuotes.VerticalAlignment = VerticalAlignment.Center;
 
-            var title = BoundText("Title");
+            var title = BoundText("Heading");
             title.FontSize = 26;
             title.FontWeight = FontWeight.SemiBold;
             var titlePanel = new StackPanel
@@ -49,9 +49,9 @@ namespace ShopQuote.Views
             Grid.SetColumn(titlePanel, 1);
 
             var save = CommandButton("Save", "SaveCommand", "save");
-            save.Bind(InputElement.IsEnabledProperty, new Binding("CanEdit"));
+            save.Bind(InputElement.IsEnabledProperty, new Binding("CanChange"));
             var exportPdf = CommandButton("Export PDF", "ExportPdfCommand", "primary");
-            exportPdf.Bind(InputElement.IsEnabledProperty, new Binding("CanEdit"));
+            exportPdf.Bind(InputElement.IsEnabledProperty, new Binding("CanChange"));
             var actions = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -76,7 +76,7 @@ namespace ShopQuote.Views
                 }
             };
             licenseBanner.Classes.Add("banner");
-            licenseBanner.Bind(Visual.IsVisibleProperty, new Binding("IsLicenseRequired"));
+            licenseBanner.Bind(Visual.IsVisibleProperty, new Binding("ShowViewOnly"));
 
             var statusText = BoundText("StatusMessage");
             statusText.TextWrapping = TextWrapping.Wrap;
@@ -86,25 +86,25 @@ namespace ShopQuote.Views
                 Spacing = 8,
                 Children =
                 {
-                    CommandButton("Discard unsaved edits", "DiscardChangesCommand", "danger"),
+                    CommandButton("Discard unsaved edits", "DiscardAndLeaveCommand", "danger"),
                     CommandButton("Keep editing", "KeepEditingCommand", "quiet")
                 }
             };
-            confirmDiscard.Bind(Visual.IsVisibleProperty, new Binding("IsConfirmingDiscard"));
+            confirmDiscard.Bind(Visual.IsVisibleProperty, new Binding("HasPendingLeave"));
             var statusBanner = new Border
             {
                 Child = new StackPanel { Spacing = 8, Children = { statusText, confirmDiscard } }
             };
             statusBanner.Classes.Add("banner");
-            statusBanner.BindClass("error", new Binding("IsStatusError"), null);
-            statusBanner.Bind(Visual.IsVisibleProperty, new Binding("HasStatusMessage"));
+            statusBanner.BindClass("error", new Binding("StatusIsError"), null);
+            statusBanner.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
 
-            var errorText = BoundText("ErrorMessage");
+            var errorText = BoundText("MarginWarning");
             errorText.TextWrapping = TextWrapping.Wrap;
             var errorBanner = new Border { Child = errorText };
             errorBanner.Classes.Add("banner");
             errorBanner.Classes.Add("error");
-            errorBanner.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+            errorBanner.Bind(Visual.IsVisibleProperty, new Binding("HasMarginWarning"));
 
             var header = new Border
             {
@@ -128,12 +128,11 @@ namespace ShopQuote.Views
                 ItemsPanel = new FuncTemplate<Panel?>(() =>
                 {
                     var cardGrid = new UniformGrid { Name = "QuoteCardWrap", Rows = 1, ColumnSpacing = 20 };
-                    cardGrid.Bind(UniformGrid.ColumnsProperty, new Binding("CardColumns"));
                     return cardGrid;
                 }),
                 ItemTemplate = QuotePartCardTemplate()
             };
-            partCards.Bind(ItemsControl.ItemsSourceProperty, new Binding("PartCards"));
+            partCards.Bind(ItemsControl.ItemsSourceProperty, new Binding("Parts"));
 
             var quoteActions = new StackPanel
             {
@@ -141,21 +140,21 @@ namespace ShopQuote.Views
                 Spacing = 8,
                 Children =
                 {
-                    CommandButton("ADD LINE ITEM", "AddLineItemCommand", "addline"),
+                    CommandButton("ADD LINE ITEM", "BeginPartCommand", "addline"),
                     CommandButton("SAVE QUOTE", "SaveCommand", "primary")
                 }
             };
-            quoteActions.Bind(Visual.IsVisibleProperty, new Binding("CanAddLine"));
+            quoteActions.Bind(Visual.IsVisibleProperty, new Binding("ShowQuoteActions"));
 
             var finished = new TextBlock { Text = "Quote finished. Save or export the PDF.", FontSize = 16 };
-            finished.Bind(Visual.IsVisibleProperty, new Binding("IsQuoteComplete"));
+            finished.Bind(Visual.IsVisibleProperty, new Binding("QuoteFinished"));
 
-            var deleteQuote = CommandButton("Delete quote", "DeleteQuoteCommand", "danger");
+            var deleteQuote = CommandButton("Delete quote", "DeleteCommand", "danger");
             deleteQuote.HorizontalAlignment = HorizontalAlignment.Left;
             deleteQuote.Bind(Visual.IsVisibleProperty, new Binding("CanDelete"));
 
             var confirmDelete = new TextBlock { Foreground = WarningBrush, Text = "Press delete again to confirm." };
-            confirmDelete.Bind(Visual.IsVisibleProperty, new Binding("IsConfirmingDelete"));
+            confirmDelete.Bind(Visual.IsVisibleProperty, new Binding("ConfirmDelete"));
 
             var scroller = new ScrollViewer
             {
@@ -183,12 +182,12 @@ namespace ShopQuote.Views
 
         private static Control BuildDetailsCard()
         {
-            var summary = BoundText("QuoteSummary");
+            var summary = BoundText("HeaderCustomerName");
             summary.FontSize = 18;
             summary.FontWeight = FontWeight.SemiBold;
             summary.VerticalAlignment = VerticalAlignment.Center;
 
-            var expand = CommandButton("▼", "ExpandDetailsCommand", "quiet");
+            var expand = CommandButton("▼", "ExpandHeaderCommand", "quiet");
             Grid.SetColumn(expand, 1);
             ToolTip.SetTip(expand, "Show customer, date, lead time, and notes");
 
@@ -197,7 +196,7 @@ namespace ShopQuote.Views
                 ColumnDefinitions = new ColumnDefinitions("*,Auto"),
                 Children = { summary, expand }
             };
-            collapsedRow.Bind(Visual.IsVisibleProperty, new Binding("IsDetailsCollapsed"));
+            collapsedRow.Bind(Visual.IsVisibleProperty, new Binding("HeaderCollapsed"));
 
             var customerPicker = Picker("Customers", "SelectedCustomer");
             customerPicker.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -227,7 +226,7 @@ namespace ShopQuote.Views
                 Spacing = 4,
                 Children =
                 {
-                    DatePartPicker("Months", "SelectedMonth", 134),
+                    DatePartPicker("Months", "SelectedMonthName", 134),
                     DatePartPicker("Days", "SelectedDay", 76),
                     DatePartPicker("Years", "SelectedYear", 96)
                 }
@@ -242,7 +241,7 @@ namespace ShopQuote.Views
                 Children = { customerColumn, dateColumn }
             };
 
-            var leadTime = NumberInput("LeadTimeDays", 0m, 3650m, 1m, "0", 120);
+            var leadTime = NumberInput("LeadBusinessDays", 0m, 3650m, 1m, "0", 120);
             leadTime.HorizontalAlignment = HorizontalAlignment.Left;
             var leadTimeColumn = new StackPanel
             {
@@ -273,7 +272,7 @@ namespace ShopQuote.Views
                 Spacing = 8,
                 Children = { customerAndDate, leadTimeColumn, customerNotes, internalNotes }
             };
-            details.Bind(Visual.IsVisibleProperty, new Binding("!IsDetailsCollapsed"));
+            details.Bind(Visual.IsVisibleProperty, new Binding("!HeaderCollapsed"));
 
             var card = new Border { Child = new Panel { Children = { collapsedRow, details } } };
             card.Classes.Add("card");
@@ -322,7 +321,7 @@ namespace ShopQuote.Views
             materialPicker.PlaceholderText = "Choose a material";
             materialPicker.ItemTemplate = MaterialTemplate();
 
-            var materialCostBasis = Picker("CostBases", "SelectedMaterialCostBasis");
+            var materialCostBasis = Picker("CostBases", "SelectedMaterialBasis");
             materialCostBasis.Width = 96;
             materialCostBasis.FontSize = 12;
             materialCostBasis.VerticalAlignment = VerticalAlignment.Bottom;
@@ -360,7 +359,7 @@ namespace ShopQuote.Views
             steps.Bind(ItemsControl.ItemsSourceProperty, new Binding("DraftSteps"));
             steps.Bind(Visual.IsVisibleProperty, new Binding("HasDraftSteps"));
 
-            var processPicker = Picker("PostProcesses", "SelectedPostProcess");
+            var processPicker = Picker("Processes", "SelectedProcess");
             processPicker.HorizontalAlignment = HorizontalAlignment.Stretch;
             processPicker.PlaceholderText = "Choose a process";
             processPicker.ItemTemplate = new FuncDataTemplate<PostProcess>((_, _) => BoundText("Name"));
@@ -376,7 +375,7 @@ namespace ShopQuote.Views
             machinePicker.HorizontalAlignment = HorizontalAlignment.Left;
             machinePicker.MinWidth = 360;
             machinePicker.PlaceholderText = "Choose a machine";
-            machinePicker.ItemTemplate = new FuncDataTemplate<MachineOption>((_, _) => BoundText("DisplayName"));
+            machinePicker.ItemTemplate = new FuncDataTemplate<MachineOption>((_, _) => BoundText("Label"));
             var machineColumn = new StackPanel { Spacing = 8, Children = { FieldLabel("MACHINE"), machinePicker } };
             machineColumn.Bind(Visual.IsVisibleProperty, new Binding("ShowMachinePicker"));
 
@@ -394,7 +393,7 @@ namespace ShopQuote.Views
                     new StackPanel
                     {
                         Spacing = 0,
-                        Children = { FieldLabel("RUN HRS/PART"), NumberInput("DraftRunHoursPerPart", 0m, 1000m, 0.25m, "0.####", 140) }
+                        Children = { FieldLabel("RUN HRS/PART"), NumberInput("DraftRunHours", 0m, 1000m, 0.25m, "0.####", 140) }
                     },
                     new StackPanel
                     {
@@ -402,19 +401,19 @@ namespace ShopQuote.Views
                         Children =
                         {
                             FieldLabel("SETUP MATERIALS/SPECIAL TOOLING COST"),
-                            NumberInput("DraftToolingCost", 0m, 1000000m, 1m, "0.00", 180)
+                            NumberInput("DraftSetupMaterials", 0m, 1000000m, 1m, "0.00", 180)
                         }
                     }
                 }
             };
-            machineInputs.Bind(Visual.IsVisibleProperty, new Binding("IsMachineProcess"));
+            machineInputs.Bind(Visual.IsVisibleProperty, new Binding("ShowMachineFields"));
 
-            var runOnlyHours = NumberInput("DraftRunHoursPerPart", 0m, 1000m, 0.25m, "0.####", 140);
+            var runOnlyHours = NumberInput("DraftRunHours", 0m, 1000m, 0.25m, "0.####", 140);
             runOnlyHours.HorizontalAlignment = HorizontalAlignment.Left;
             var runOnlyInputs = new StackPanel { Spacing = 0, Children = { FieldLabel("RUN HRS/PART"), runOnlyHours } };
-            runOnlyInputs.Bind(Visual.IsVisibleProperty, new Binding("IsRunOnlyProcess"));
+            runOnlyInputs.Bind(Visual.IsVisibleProperty, new Binding("ShowRunHours"));
 
-            var internalCostBasis = Picker("CostBases", "SelectedInternalCostBasis");
+            var internalCostBasis = Picker("CostBases", "SelectedInternalBasis");
             internalCostBasis.Width = 96;
             internalCostBasis.FontSize = 12;
             internalCostBasis.HorizontalAlignment = HorizontalAlignment.Left;
@@ -440,18 +439,18 @@ namespace ShopQuote.Views
                     }
                 }
             };
-            internalCostInputs.Bind(Visual.IsVisibleProperty, new Binding("IsInternalCostProcess"));
+            internalCostInputs.Bind(Visual.IsVisibleProperty, new Binding("ShowInternalCost"));
 
-            var addProcess = CommandButton("ADD LINE ITEM PROCESS", "AddProcessCommand", "primary");
-            addProcess.Bind(Visual.IsVisibleProperty, new Binding("CanAddProcess"));
-            var saveProcess = CommandButton("SAVE PROCESS", "SaveProcessCommand", "primary");
-            saveProcess.Bind(Visual.IsVisibleProperty, new Binding("IsEditingProcess"));
+            var addProcess = CommandButton("ADD LINE ITEM PROCESS", "StartAddProcessCommand", "primary");
+            addProcess.Bind(Visual.IsVisibleProperty, new Binding("ShowAddProcessButton"));
+            var saveProcess = CommandButton("SAVE PROCESS", "CommitProcessCommand", "primary");
+            saveProcess.Bind(Visual.IsVisibleProperty, new Binding("ShowStepActions"));
             var removeProcess = CommandButton("REMOVE PROCESS", "RemoveProcessCommand", "quiet");
-            removeProcess.Bind(Visual.IsVisibleProperty, new Binding("IsEditingProcess"));
+            removeProcess.Bind(Visual.IsVisibleProperty, new Binding("ShowStepActions"));
 
-            var saveLineItem = CommandButton("SAVE LINE ITEM", "SaveLineItemCommand", "save");
+            var saveLineItem = CommandButton("SAVE LINE ITEM", "CompletePartCommand", "save");
             saveLineItem.HorizontalAlignment = HorizontalAlignment.Right;
-            saveLineItem.Bind(Visual.IsVisibleProperty, new Binding("CanSaveLineItem"));
+            saveLineItem.Bind(Visual.IsVisibleProperty, new Binding("ShowSaveLineItem"));
             Grid.SetColumn(saveLineItem, 1);
 
             var buttonRow = new Grid
@@ -491,13 +490,13 @@ namespace ShopQuote.Views
                 }
             };
             card.Classes.Add("card");
-            card.Bind(Visual.IsVisibleProperty, new Binding("IsEditingLine"));
+            card.Bind(Visual.IsVisibleProperty, new Binding("ShowComposer"));
             return card;
         }
 
         private static Control BuildFooter()
         {
-            var internalTotal = BoundText("InternalCostTotal");
+            var internalTotal = BoundText("InternalCostLabel");
             internalTotal.FontSize = 20;
             internalTotal.Foreground = new ImmutableSolidColorBrush(4294373863U);
 
@@ -525,7 +524,7 @@ namespace ShopQuote.Views
                 }
             };
 
-            var quoteTotal = BoundText("QuoteTotal");
+            var quoteTotal = BoundText("SellTotalLabel");
             quoteTotal.FontSize = 32;
             quoteTotal.FontWeight = FontWeight.SemiBold;
             quoteTotal.Foreground = new ImmutableSolidColorBrush(4290241224U);
@@ -589,11 +588,18 @@ namespace ShopQuote.Views
                 title.TextWrapping = TextWrapping.Wrap;
                 title.TextTrimming = TextTrimming.CharacterEllipsis;
 
-                var summary = BoundText("Summary");
+                var summary = BoundText("PriceLabel");
                 summary.Margin = new Thickness(14, 0, 14, 0);
                 summary.FontSize = 11;
                 summary.FontFamily = new FontFamily("Cascadia Code,Consolas,Menlo,monospace");
                 summary.TextTrimming = TextTrimming.CharacterEllipsis;
+
+                var nre = BoundText("NreLabel");
+                nre.Margin = summary.Margin;
+                nre.FontSize = summary.FontSize;
+                nre.FontFamily = summary.FontFamily;
+                nre.TextTrimming = TextTrimming.CharacterEllipsis;
+                nre.Bind(Visual.IsVisibleProperty, new Binding("HasNre"));
 
                 var actions = new StackPanel
                 {
@@ -603,9 +609,10 @@ namespace ShopQuote.Views
                     Children =
                     {
                         CommandButton("Edit", "EditCommand", "quiet", "dense"),
-                        CommandButton("Delete", "DeleteCommand", "quiet", "dense", "danger")
+                        CommandButton("Delete", "RemoveCommand", "quiet", "dense", "danger")
                     }
                 };
+                actions.Bind(Visual.IsVisibleProperty, new Binding("CanMutate"));
 
                 return new Border
                 {
@@ -613,76 +620,36 @@ namespace ShopQuote.Views
                     Background = Brush.Parse("#FEF9EF"),
                     BorderBrush = Brush.Parse("#F5DFB8"),
                     BorderThickness = new Thickness(1),
-                    Child = new StackPanel { Spacing = 6, Children = { title, summary, actions } }
+                    Child = new StackPanel { Spacing = 6, Children = { title, summary, nre, actions } }
                 };
             });
         }
 
         private static IDataTemplate MaterialTemplate()
         {
-            return new FuncDataTemplate<Material>((material, _) =>
+            return new FuncDataTemplate<Material>((_, _) =>
             {
-                var name = BoundText("Name");
+                var name = BoundText("Grade");
                 name.FontWeight = FontWeight.SemiBold;
                 name.VerticalAlignment = VerticalAlignment.Center;
-
-                var swatch = ColorSwatch(material, 0);
-                swatch.Bind(Visual.IsVisibleProperty, new Binding("HasColor"));
 
                 return new StackPanel
                 {
                     Orientation = Orientation.Horizontal,
                     Spacing = 6,
-                    Children = { name, BoundText("Label"), swatch }
+                    Children = { name }
                 };
             });
         }
 
         private static IDataTemplate DraftStepRowTemplate()
         {
-            return new FuncDataTemplate<DraftStepRow>((row, _) =>
-            {
-                var label = BoundText("Label");
-                label.VerticalAlignment = VerticalAlignment.Center;
-                label.FontSize = 12;
-                label.Width = 60;
-                label.Foreground = Brush.Parse("#5E6473");
-                label.TextTrimming = TextTrimming.CharacterEllipsis;
-
-                var swatch = ColorSwatch(row, 3);
-                swatch.Bind(Visual.IsVisibleProperty, new Binding("HasColor"));
-
-                return new Border
-                {
-                    Padding = new Thickness(0, 0, 0, 2),
-                    Margin = new Thickness(0, 0, 0, 2),
-                    Child = new StackPanel
-                    {
-                        Orientation = Orientation.Horizontal,
-                        Spacing = 8,
-                        Children = { label, swatch }
-                    }
-                };
-            });
+            return new FuncDataTemplate<DraftStepRow>((_, _) => BuildProcessRow());
         }
 
         private static IDataTemplate BasisChoiceTemplate()
         {
             return new FuncDataTemplate<BasisChoice>((_, _) => BoundText("Label"));
-        }
-
-        private static Border ColorSwatch(object? item, double cornerRadius)
-        {
-            var brush = new SolidColorBrush();
-            brush.Bind(SolidColorBrush.ColorProperty, new Binding("Color") { Source = item });
-            return new Border
-            {
-                Width = 12,
-                Height = 12,
-                CornerRadius = new CornerRadius(cornerRadius),
-                VerticalAlignment = VerticalAlignment.Center,
-                Background = brush
-            };
         }
 
         private static TextBlock FieldLabel(string text)

@@ -1,0 +1,94 @@
+using ShopQuote.Core.Data;
+using ShopQuote.Services;
+using ShopQuote.ViewModels;
+using Xunit;
+
+namespace ShopQuote.Tests;
+
+public sealed class QuoteEditorTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("shopquote-editor-").FullName;
+    private readonly ShopDatabase _database;
+    private readonly Navigator _navigator = new();
+
+    public QuoteEditorTests()
+    {
+        _database = new ShopDatabase(Path.Combine(_folder, "shop.db"));
+        _database.Initialize();
+    }
+
+    public void Dispose()
+    {
+        _database.Dispose();
+        Directory.Delete(_folder, true);
+    }
+
+    private QuoteEditorViewModel NewEditor() => new(_database, new NoFiles(), _navigator, null, true);
+
+    [Fact]
+    public void BuiltQuoteSavesWithItsNumberAndTheListShowsTheEditorTotal()
+    {
+        var editor = NewEditor();
+        var number = editor.Number;
+        editor.SelectedCustomer = editor.Customers[0];
+        editor.BeginPartCommand.Execute(null);
+        editor.DraftPartNumber = "BRK-1042";
+        editor.DraftQuantity = 10;
+        editor.SelectedMaterial = editor.Materials[0];
+        editor.DraftMaterialCost = 4.5m;
+        editor.SelectedProcess = editor.Processes.First(p => p.UsesMachines);
+        editor.SelectedMachine = editor.MachineOptions[0];
+        editor.DraftSetupHours = 1;
+        editor.DraftRunHours = 0.25m;
+        editor.DraftSetupMaterials = 30;
+        editor.CommitProcessCommand.Execute(null);
+        editor.CompletePartCommand.Execute(null);
+        editor.SaveCommand.Execute(null);
+
+        Assert.False(editor.StatusIsError, editor.StatusMessage);
+        Assert.Equal(number, editor.Heading);
+        Assert.False(editor.HasUnsavedChanges);
+        var row = Assert.Single(new QuotesHomeViewModel(_database, _navigator).Quotes);
+        Assert.Equal(number, row.Number);
+        Assert.Equal(editor.SellTotalLabel, row.SellLabel);
+        Assert.Equal("Internal cost " + editor.InternalCostLabel, row.CostLabel);
+        Assert.NotEqual("$0.00", editor.SellTotalLabel);
+    }
+
+    [Fact]
+    public void MistakesShowTheirMessagesAndDeleteTakesTwoPresses()
+    {
+        var editor = NewEditor();
+        editor.SaveCommand.Execute(null);
+        Assert.True(editor.StatusIsError);
+        Assert.Equal("Pick a customer. Guest quotes are not in this version.", editor.StatusMessage);
+        editor.BeginPartCommand.Execute(null);
+        editor.CompletePartCommand.Execute(null);
+        Assert.Equal("Enter a part number.", editor.StatusMessage);
+
+        editor.SelectedCustomer = editor.Customers[0];
+        editor.SaveCommand.Execute(null);
+        editor.DeleteCommand.Execute(null);
+        Assert.True(editor.ConfirmDelete);
+        Assert.Single(_database.ListQuotes());
+        editor.DeleteCommand.Execute(null);
+        Assert.Empty(_database.ListQuotes());
+    }
+
+    private sealed class Navigator : IAppNavigator
+    {
+        public void ShowQuotes() { }
+        public void NewQuote() { }
+        public void OpenQuote(long id) { }
+        public void RefreshShopName() { }
+    }
+
+    private sealed class NoFiles : IUserFiles
+    {
+        public Task<bool> SavePdfAsync(string suggestedFileName, byte[] pdf, string folder) => Task.FromResult(false);
+        public Task<string?> PickFolderAsync() => Task.FromResult<string?>(null);
+        public Task<string?> PickSavePathAsync(string title, string suggestedName, string extension, string typeName) => Task.FromResult<string?>(null);
+        public Task<string?> PickOpenPathAsync(string title, string extension, string typeName) => Task.FromResult<string?>(null);
+        public Task<byte[]?> PickImageAsync() => Task.FromResult<byte[]?>(null);
+    }
+}
