@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Media;
 
 namespace ShopQuote;
 
@@ -12,5 +13,7 @@ internal static class Program
         AppBuilder.Configure<App>()
             .UsePlatformDetect()
             .WithInterFont()
+            // The views name the family "Inter"; the embedded one answers to it as the default.
+            .With(new FontManagerOptions { DefaultFamilyName = "fonts:Inter#Inter" })
             .LogToTrace();
 }
