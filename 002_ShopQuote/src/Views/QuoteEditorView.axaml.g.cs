@@ -125,6 +125,7 @@ namespace ShopQuote.Views
         {
             var partCards = new ItemsControl
             {
+                HorizontalAlignment = HorizontalAlignment.Left,
                 ItemsPanel = new FuncTemplate<Panel?>(() =>
                 {
                     var cardGrid = new UniformGrid { Name = "QuoteCardWrap", Rows = 1, ColumnSpacing = 20 };
