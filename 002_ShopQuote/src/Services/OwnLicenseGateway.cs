@@ -21,7 +21,9 @@ public sealed class OwnLicenseGateway : ILicenseGateway
     {
         _http = http;
         var server = Environment.GetEnvironmentVariable(ServerVariable)?.Trim().TrimEnd('/');
-        if (_http.BaseAddress is null && Uri.TryCreate(server + "/", UriKind.Absolute, out var address))
+        // Only an http(s) address counts; on Unix a bare "/" would otherwise parse as a file path.
+        if (_http.BaseAddress is null && Uri.TryCreate(server + "/", UriKind.Absolute, out var address)
+            && (address.Scheme == Uri.UriSchemeHttp || address.Scheme == Uri.UriSchemeHttps))
         {
             _http.BaseAddress = address;
         }

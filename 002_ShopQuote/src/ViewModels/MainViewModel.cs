@@ -162,13 +162,14 @@ public partial class MainViewModel : ViewModelBase, IAppNavigator
     }
 
     /// <summary>
-    /// Every navigation re-reads the licence first. While it is not valid, only License, About and
-    /// Help may open; any other section lands on the licence page instead.
+    /// Every navigation re-reads the licence first. While it is not valid, only Quotes (view-only),
+    /// License, About and Help may open; any other section lands on the licence page instead.
     /// </summary>
     private void Go(AppSection section, Func<ViewModelBase> pageFactory)
     {
         RefreshLicense();
         if (!CanUseApp
+            && section != AppSection.Quotes
             && section != AppSection.License
             && section != AppSection.About
             && section != AppSection.Help)
