@@ -28,8 +28,10 @@ public sealed partial class ShopDatabase : IDisposable
 
     public static string DefaultDatabasePath()
     {
+        // Create: where the folder does not exist yet (a new Linux user), GetFolderPath would give
+        // an empty path and the shop file would land in the current directory.
         return Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "ShopQuote", "shopquote.db");
     }
 
