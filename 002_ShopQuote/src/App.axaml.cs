@@ -15,18 +15,19 @@ public partial class App : Application
     public override void OnFrameworkInitializationCompleted()
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-        {
-            var database = new ShopDatabase(ShopDatabase.DefaultDatabasePath());
-            database.Initialize();
-            var window = new MainWindow();
-            var license = LicenseHost.CreateDefault();
-            // The licence recheck talks to the server, so it runs without holding up the window.
-            _ = license.RecheckIfDueAsync();
-            window.DataContext = new MainViewModel(database, new AvaloniaUserFiles(), license);
-            desktop.MainWindow = window;
-            desktop.Exit += (_, _) => database.Dispose();
-        }
+            desktop.MainWindow = new MainWindow { DataContext = OpenShop() };
 
         base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>The program's wiring: the shop file at its default path, the desktop's file pickers and the licence.</summary>
+    public static MainViewModel OpenShop()
+    {
+        var database = new ShopDatabase(ShopDatabase.DefaultDatabasePath());
+        database.Initialize();
+        var license = LicenseHost.CreateDefault();
+        // The recheck talks to the licence server, so it runs without holding up the window.
+        _ = license.RecheckIfDueAsync();
+        return new MainViewModel(database, new AvaloniaUserFiles(), license);
     }
 }
