@@ -11,8 +11,9 @@ public sealed class MigrationTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    // A shop file as an older build left it: quote 1 holds quote_lines rows and no parts.
-    // Seeded ids: machine 1 is Mill 1 (95/h, linked to Milling), processes 1 Deburr, 2 Powder Coat.
+    // A shop file as an older build left it: quote 1 holds quote_lines rows and no parts, and no
+    // machine is linked to a process yet. Seeded ids: machine 1 is Mill 1 (95/h), processes
+    // 1 Deburr and 2 Powder Coat.
     string OldShop()
     {
         string path = Path.Combine(_dir, "old.db");
@@ -22,6 +23,7 @@ public sealed class MigrationTests : IDisposable
         connection.Open();
         using var cmd = connection.CreateCommand();
         cmd.CommandText = """
+            DELETE FROM process_machines;
             INSERT INTO quotes (id, number, customer_id, quoted_on, overhead_percent, margin_percent)
             VALUES (1, 'Q-0900', 1, '2024-05-01', '20', '35');
             INSERT INTO quote_lines (quote_id, sort_order, part_number, machine_id, machine_nickname,

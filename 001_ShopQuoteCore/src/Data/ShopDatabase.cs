@@ -1454,7 +1454,9 @@ public sealed partial class ShopDatabase : IDisposable
 
         tx.Commit();
 
-        // A backup from an older build may not carry everything this build expects.
+        // A backup from an older build may not carry everything this build expects. Its machines
+        // are linked to their processes first, as on start, so its old lines migrate the same way.
+        EnsureDefaultMachineProcesses();
         EnsureQuoteCounter();
         MigrateQuoteLines();
     }
