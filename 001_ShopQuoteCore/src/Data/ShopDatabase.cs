@@ -28,8 +28,10 @@ public sealed partial class ShopDatabase : IDisposable
 
     public static string DefaultDatabasePath()
     {
+        // Create: where the folder does not exist yet (a new Linux user), GetFolderPath would give
+        // an empty path and the shop file would land in the current directory.
         return Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "ShopQuote", "shopquote.db");
     }
 
@@ -1454,7 +1456,9 @@ public sealed partial class ShopDatabase : IDisposable
 
         tx.Commit();
 
-        // A backup from an older build may not carry everything this build expects.
+        // A backup from an older build may not carry everything this build expects. Its machines
+        // are linked to their processes first, as on start, so its old lines migrate the same way.
+        EnsureDefaultMachineProcesses();
         EnsureQuoteCounter();
         MigrateQuoteLines();
     }
