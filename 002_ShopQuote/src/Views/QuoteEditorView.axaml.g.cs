@@ -274,6 +274,7 @@ namespace ShopQuote.Views
                 Children = { customerAndDate, leadTimeColumn, customerNotes, internalNotes }
             };
             details.Bind(Visual.IsVisibleProperty, new Binding("!HeaderCollapsed"));
+            details.Bind(InputElement.IsEnabledProperty, new Binding("CanChange"));
 
             var card = new Border { Child = new Panel { Children = { collapsedRow, details } } };
             card.Classes.Add("card");
