@@ -128,7 +128,7 @@ namespace ShopQuote.Views
                 HorizontalAlignment = HorizontalAlignment.Left,
                 ItemsPanel = new FuncTemplate<Panel?>(() =>
                 {
-                    var cardGrid = new UniformGrid { Name = "QuoteCardWrap", Rows = 1, ColumnSpacing = 20 };
+                    var cardGrid = new WrapPanel { Name = "QuoteCardWrap", ItemSpacing = 20, LineSpacing = 10 };
                     return cardGrid;
                 }),
                 ItemTemplate = QuotePartCardTemplate()
