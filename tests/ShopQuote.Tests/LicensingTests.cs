@@ -24,7 +24,7 @@ public sealed class LicensingTests : IDisposable
         new FixedMachineId("pc-1"), new LicenseOptions(), _time);
 
     [Fact]
-    public void Trial_counts_down_then_locks_and_deleting_the_record_does_not_restart_it()
+    public void TrialCountsDownThenLocksAndDeletingTheRecordDoesNotRestartIt()
     {
         var service = Service();
         Assert.Equal((LicensePhase.Trial, true, 14), Read(service.Current()));
@@ -38,7 +38,7 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public async Task Mistyped_key_is_refused_without_the_network()
+    public async Task MistypedKeyIsRefusedWithoutTheNetwork()
     {
         Assert.NotNull(await Service().ActivateAsync(Key[..^1] + (Key[^1] == 'A' ? 'B' : 'A')));
         Assert.Equal(0, _gateway.Calls);
@@ -48,7 +48,7 @@ public sealed class LicensingTests : IDisposable
     [InlineData(SeatOutcome.Rejected, "Key revoked.", "Key revoked.")]
     [InlineData(SeatOutcome.Unreachable, "Could not reach the license server.", "Could not reach the license server.")]
     [InlineData(SeatOutcome.Ok, null, "This activation file is not from LANVEMEX Rapid.")]
-    public async Task Activation_that_does_not_verify_leaves_the_trial_as_it_was(
+    public async Task ActivationThatDoesNotVerifyLeavesTheTrialAsItWas(
         SeatOutcome outcome, string? error, string expected)
     {
         _gateway.Result = new SeatResult(outcome, "seat-1", error, UnsignedFile);
@@ -60,7 +60,7 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public async Task Stored_key_whose_activation_file_does_not_verify_is_not_licensed()
+    public async Task StoredKeyWhoseActivationFileDoesNotVerifyIsNotLicensed()
     {
         var fingerprint = Fingerprint.Hash("pc-1");
         new LicenseFileStore(_path).Write(new LicenseRecord
@@ -80,7 +80,7 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public async Task Gateway_reports_a_closed_port_as_unreachable()
+    public async Task GatewayReportsAClosedPortAsUnreachable()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -61,7 +61,7 @@ public sealed class MigrationTests : IDisposable
     }
 
     [Fact]
-    public void Start_builds_parts_from_old_lines_once()
+    public void StartBuildsPartsFromOldLinesOnce()
     {
         string path = OldShop();
         long[] StepIds(ShopDatabase db) => [.. db.GetQuote(1).Parts.SelectMany(p => p.Steps).Select(s => s.Id)];
@@ -79,7 +79,7 @@ public sealed class MigrationTests : IDisposable
     }
 
     [Fact]
-    public void Restoring_an_old_file_builds_its_parts()
+    public void RestoringAnOldFileBuildsItsParts()
     {
         string old = OldShop();
         using var db = new ShopDatabase(Path.Combine(_dir, "shop.db"));

@@ -6,7 +6,7 @@ namespace ShopQuote.Tests;
 public class StartTests
 {
     [Fact]
-    public void A_new_shop_file_opens_on_the_quotes_page()
+    public void ANewShopFileOpensOnTheQuotesPage()
     {
         var dataHome = Directory.CreateTempSubdirectory().FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
