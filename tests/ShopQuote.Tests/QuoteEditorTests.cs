@@ -9,7 +9,7 @@ public sealed class QuoteEditorTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("shopquote-editor-").FullName;
     private readonly ShopDatabase _database;
-    private readonly Navigator _navigator = new();
+    private readonly ScreenTests.Navigator _navigator = new();
 
     public QuoteEditorTests()
     {
@@ -23,7 +23,7 @@ public sealed class QuoteEditorTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
-    private QuoteEditorViewModel NewEditor() => new(_database, new NoFiles(), _navigator, null, true);
+    private QuoteEditorViewModel NewEditor() => new(_database, new ScreenTests.Files(), _navigator, null, true);
 
     [Fact]
     public void BuiltQuoteSavesWithItsNumberAndTheListShowsTheEditorTotal()
@@ -73,22 +73,5 @@ public sealed class QuoteEditorTests : IDisposable
         Assert.Single(_database.ListQuotes());
         editor.DeleteCommand.Execute(null);
         Assert.Empty(_database.ListQuotes());
-    }
-
-    private sealed class Navigator : IAppNavigator
-    {
-        public void ShowQuotes() { }
-        public void NewQuote() { }
-        public void OpenQuote(long id) { }
-        public void RefreshShopName() { }
-    }
-
-    private sealed class NoFiles : IUserFiles
-    {
-        public Task<bool> SavePdfAsync(string suggestedFileName, byte[] pdf, string folder) => Task.FromResult(false);
-        public Task<string?> PickFolderAsync() => Task.FromResult<string?>(null);
-        public Task<string?> PickSavePathAsync(string title, string suggestedName, string extension, string typeName) => Task.FromResult<string?>(null);
-        public Task<string?> PickOpenPathAsync(string title, string extension, string typeName) => Task.FromResult<string?>(null);
-        public Task<byte[]?> PickImageAsync() => Task.FromResult<byte[]?>(null);
     }
 }

@@ -224,7 +224,7 @@ public sealed class ScreenTests : IDisposable
         Assert.Single(_database.GetCustomers());
     }
 
-    private sealed class Navigator : IAppNavigator
+    internal sealed class Navigator : IAppNavigator
     {
         public long? Opened;
         public void ShowQuotes() { }
@@ -234,7 +234,7 @@ public sealed class ScreenTests : IDisposable
     }
 
     /// <summary>Answers every file dialog with the path, folder or image bytes the test set.</summary>
-    private sealed class Files : IUserFiles
+    internal sealed class Files : IUserFiles
     {
         public string? Path, Folder;
         public byte[]? Image;
