@@ -1,8 +1,9 @@
 // Stand-in replacement for QuestPDF: the layout behind the public surface in Api.cs. Every element lays
 // itself out at a given width into slices stacked top to bottom. A page breaks only between slices (text
 // lines, table rows, column items); a row, a boxed or fixed-height element stays whole. Slices draw
-// through PDFsharp 6.2.4.
+// through PDFsharp 6.2.4; images PDFsharp cannot read are decoded by SkiaSharp.
 using PdfSharp.Drawing;
+using SkiaSharp;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
 
@@ -243,10 +244,29 @@ sealed class ImageElement(ImageDescriptor image) : Element
 
     public override IReadOnlyList<Slice> Lay(LayoutContext context, float width, float? height)
     {
-        var picture = _picture ??= XImage.FromStream(new MemoryStream(image.Data));
+        var picture = _picture ??= Picture(image.Data);
         float aspect = (float)picture.PixelHeight / picture.PixelWidth;
         float w = image.Fit && height is > 0 ? Math.Min(width, height.Value / aspect) : width;
         return [new Slice(w * aspect, w, (g, x, y) => g.DrawImage(picture, x, y, w, w * aspect))];
+    }
+
+    /// <summary>
+    /// PDFsharp reads the image where it can. What it refuses, such as a 16-bit PNG, SkiaSharp decodes
+    /// to 8-bit RGBA and hands on as a PNG that PDFsharp reads.
+    /// </summary>
+    static XImage Picture(byte[] data)
+    {
+        try
+        {
+            return XImage.FromStream(new MemoryStream(data));
+        }
+        catch (InvalidOperationException)
+        {
+            using var codec = SKCodec.Create(new MemoryStream(data)) ?? throw new InvalidOperationException("Unsupported image format.");
+            using var bitmap = SKBitmap.Decode(codec, codec.Info.WithColorType(SKColorType.Rgba8888).WithAlphaType(SKAlphaType.Unpremul));
+            using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+            return XImage.FromStream(new MemoryStream(png.ToArray()));
+        }
     }
 }
 

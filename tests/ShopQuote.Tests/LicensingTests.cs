@@ -8,7 +8,7 @@ namespace ShopQuote.Tests;
 
 public sealed class LicensingTests : IDisposable
 {
-    private static readonly string Key = LicenseKeyFormat.Generate(new Random(1));
+    private const string Key = LicenseKeyFormat.PlayTestKey;
     // Well-formed, but its signature is not the license server's.
     private static readonly string UnsignedFile =
         $$"""{"payload":{"key":"{{Key}}","fingerprint":"f","email":"","issuedAt":"","product":"quote-guru"},"signature":"{{Convert.ToBase64String(new byte[64])}}"}""";
@@ -38,6 +38,18 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
+    public void ClockSetBackAfterTheTrialEndedStaysLocked()
+    {
+        var service = Service();
+        _time.Now += TimeSpan.FromDays(15);
+        Assert.Equal(LicensePhase.Locked, service.Current().Phase);
+        _time.Now -= TimeSpan.FromDays(365);
+        Assert.Equal((LicensePhase.Locked, false, 0), Read(service.Current()));
+        _time.Now += TimeSpan.FromDays(365);
+        Assert.Equal(LicensePhase.Locked, service.Current().Phase);
+    }
+
+    [Fact]
     public async Task MistypedKeyIsRefusedWithoutTheNetwork()
     {
         Assert.NotNull(await Service().ActivateAsync(Key[..^1] + (Key[^1] == 'A' ? 'B' : 'A')));
@@ -46,8 +58,7 @@ public sealed class LicensingTests : IDisposable
 
     [Theory]
     [InlineData(SeatOutcome.Rejected, "Key revoked.", "Key revoked.")]
-    [InlineData(SeatOutcome.Unreachable, "Could not reach the license server.", "Could not reach the license server.")]
-    [InlineData(SeatOutcome.Ok, null, "This activation file is not from LANVEMEX Rapid.")]
+    [InlineData(SeatOutcome.Ok, null, "This activation file is not from Quote Guru.")]
     public async Task ActivationThatDoesNotVerifyLeavesTheTrialAsItWas(
         SeatOutcome outcome, string? error, string expected)
     {

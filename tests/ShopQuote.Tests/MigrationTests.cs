@@ -11,8 +11,9 @@ public sealed class MigrationTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    // A shop file as an older build left it: quote 1 holds quote_lines rows and no parts, and no
-    // machine is linked to a process yet. Seeded ids: machine 1 is Mill 1 (95/h), processes
+    // A shop file as an older build left it: quote 1 holds quote_lines rows and no parts, its lead
+    // time is text on those lines (no quotes.lead_business_days), and no machine is linked to a
+    // process yet. Seeded ids: machine 1 is Mill 1 (95/h), processes
     // 1 Deburr and 2 Powder Coat.
     string OldShop()
     {
@@ -24,6 +25,7 @@ public sealed class MigrationTests : IDisposable
         using var cmd = connection.CreateCommand();
         cmd.CommandText = """
             DELETE FROM process_machines;
+            ALTER TABLE quotes DROP COLUMN lead_business_days;
             INSERT INTO quotes (id, number, customer_id, quoted_on, overhead_percent, margin_percent)
             VALUES (1, 'Q-0900', 1, '2024-05-01', '20', '35');
             INSERT INTO quote_lines (quote_id, sort_order, part_number, machine_id, machine_nickname,
@@ -54,6 +56,7 @@ public sealed class MigrationTests : IDisposable
         Assert.Equal(["Milling", "Deburr", "Powder Coat"], steps.Select(s => s.ProcessName));
         Assert.True(steps[0].UsesMachines);
         Assert.Equal(4.5m, quote.Parts[0].MaterialCost);
+        Assert.Equal(5, quote.LeadBusinessDays);
         Assert.Equal(1017.22m, db.ListQuotes().Single(q => q.Id == 1).SellTotal);
         // The manual price comes back through the margin: 8.02 / 0.65 sells at 12.34 a piece.
         var coat = new QuotePart { Quantity = 10, Steps = [steps[2]] };
@@ -86,5 +89,18 @@ public sealed class MigrationTests : IDisposable
         db.Initialize();
         db.ImportBackup(old);
         AssertMigrated(db);
+    }
+
+    [Fact]
+    public void ImportingAFileThatIsNotADatabaseLeavesTheShopAsItWas()
+    {
+        using var db = new ShopDatabase(Path.Combine(_dir, "shop.db"));
+        db.Initialize();
+        string junk = Path.Combine(_dir, "junk.db");
+        File.WriteAllText(junk, "not a shop file");
+
+        var error = Assert.Throws<ShopDataException>(() => db.ImportBackup(junk));
+        Assert.Equal("That file is not a Quote Guru shop database.", error.Message);
+        Assert.Equal("Redwood Fabrication", Assert.Single(db.GetCustomers()).Name);
     }
 }

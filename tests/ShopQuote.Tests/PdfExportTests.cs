@@ -1,4 +1,6 @@
+using System.Text;
 using PdfSharp.Pdf.IO;
+using SkiaSharp;
 using ShopQuote.Core.Data;
 using ShopQuote.Core.Domain;
 using ShopQuote.Core.Pdf;
@@ -39,7 +41,14 @@ public class PdfExportTests
         };
         long id = database.SaveQuote(quote);
 
-        var document = CustomerPdf.Create(database.GetQuote(id), customer, database.GetCompany(), null);
+        // A 16-bit PNG logo, which PDFsharp alone cannot read.
+        using (var logo = new SKBitmap(new SKImageInfo(30, 12, SKColorType.RgbaF16, SKAlphaType.Unpremul)))
+        {
+            logo.Erase(SKColors.SteelBlue);
+            database.SaveLogo(logo.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        }
+
+        var document = CustomerPdf.Create(database.GetQuote(id), customer, database.GetCompany(), database.GetLogo());
 
         // The total is the quote list's, and the rows (40 parts and the first part's setup) add up to it.
         Assert.Equal(database.ListQuotes().Single().SellTotal, document.TotalPrice);
@@ -49,7 +58,9 @@ public class PdfExportTests
         Assert.Equal(("P-1", 1, 350.77m), (setup.PartNumber, setup.Quantity, setup.LineTotal));
         Assert.Equal(("10 business days", "Valid until April 8, 2026"), (document.LeadTimeLabel, document.QuoteValidLabel));
 
-        using var pdf = PdfReader.Open(new MemoryStream(PdfQuoteExporter.Render(document)), PdfDocumentOpenMode.Import);
+        var bytes = PdfQuoteExporter.Render(document);
+        Assert.Contains("/Subtype/Image", Encoding.Latin1.GetString(bytes));
+        using var pdf = PdfReader.Open(new MemoryStream(bytes), PdfDocumentOpenMode.Import);
         Assert.True(pdf.PageCount > 1);
         Assert.Equal("Quotation " + quote.Number, pdf.Info.Title);
     }

@@ -25,11 +25,9 @@ public sealed class QuoteEditorTests : IDisposable
 
     private QuoteEditorViewModel NewEditor() => new(_database, new ScreenTests.Files(), _navigator, null, true);
 
-    [Fact]
-    public void BuiltQuoteSavesWithItsNumberAndTheListShowsTheEditorTotal()
+    // A saved quote of one line item with a Milling step and a Deburr step.
+    private static long SaveTwoStepQuote(QuoteEditorViewModel editor)
     {
-        var editor = NewEditor();
-        var number = editor.Number;
         editor.SelectedCustomer = editor.Customers[0];
         editor.BeginPartCommand.Execute(null);
         editor.DraftPartNumber = "BRK-1042";
@@ -42,8 +40,29 @@ public sealed class QuoteEditorTests : IDisposable
         editor.DraftRunHours = 0.25m;
         editor.DraftSetupMaterials = 30;
         editor.CommitProcessCommand.Execute(null);
+        editor.SelectedProcess = editor.Processes.First(p => p.Name == "Deburr");
+        editor.DraftSetupHours = 0.5m;
+        editor.CommitProcessCommand.Execute(null);
         editor.CompletePartCommand.Execute(null);
         editor.SaveCommand.Execute(null);
+        return editor.QuoteId;
+    }
+
+    // The quote opened again from the shop file, its line item and first process open.
+    private QuoteEditorViewModel OpenFirstStep(long quoteId)
+    {
+        var editor = new QuoteEditorViewModel(_database, new ScreenTests.Files(), _navigator, quoteId, true);
+        editor.Parts[0].EditCommand!.Execute(null);
+        editor.DraftSteps[0].EditCommand!.Execute(null);
+        return editor;
+    }
+
+    [Fact]
+    public void BuiltQuoteSavesWithItsNumberAndTheListShowsTheEditorTotal()
+    {
+        var editor = NewEditor();
+        var number = editor.Number;
+        SaveTwoStepQuote(editor);
 
         Assert.False(editor.StatusIsError, editor.StatusMessage);
         Assert.Equal(number, editor.Heading);
@@ -53,6 +72,29 @@ public sealed class QuoteEditorTests : IDisposable
         Assert.Equal(editor.SellTotalLabel, row.SellLabel);
         Assert.Equal("Internal cost " + editor.InternalCostLabel, row.CostLabel);
         Assert.NotEqual("$0.00", editor.SellTotalLabel);
+    }
+
+    [Fact]
+    public void RemoveProcessDropsTheOpenedStepFromTheSavedQuote()
+    {
+        var editor = OpenFirstStep(SaveTwoStepQuote(NewEditor()));
+        editor.RemoveProcessCommand.Execute(null);
+        editor.CompletePartCommand.Execute(null);
+        editor.SaveCommand.Execute(null);
+
+        var step = Assert.Single(Assert.Single(_database.GetQuote(editor.QuoteId).Parts).Steps);
+        Assert.Equal("Deburr", step.ProcessName);
+    }
+
+    [Fact]
+    public void ChangingASavedStepsHoursIsAnUnsavedChange()
+    {
+        var editor = OpenFirstStep(SaveTwoStepQuote(NewEditor()));
+        editor.DraftRunHours = 0.3m;
+        editor.CommitProcessCommand.Execute(null);
+        editor.CompletePartCommand.Execute(null);
+
+        Assert.True(editor.HasUnsavedChanges);
     }
 
     [Fact]

@@ -248,7 +248,13 @@ public sealed partial class ShopDatabase : IDisposable
         // The new column defaults to 0, so quotes with no lines, or whose first line has no
         // leading number, end up with 0 business days.
         Exec("ALTER TABLE quotes ADD COLUMN lead_business_days INTEGER NOT NULL DEFAULT 0");
-        // Older quotes carried lead time as text like "5-7" or an empty string.
+        ConvertLeadTimes();
+    }
+
+    // Older quotes carried lead time as text like "5-7" or an empty string. Each quote takes the
+    // leading number of its first line's text.
+    void ConvertLeadTimes()
+    {
         using var read = Command(
             "SELECT q.id, (" +
             "    SELECT l.lead_time FROM quote_lines l" +
@@ -1387,21 +1393,31 @@ public sealed partial class ShopDatabase : IDisposable
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
             throw new ShopDataException("That shop database file is missing.");
 
-        // Make sure this really is a shop database, not some other SQLite file.
-        using (var probe = new SqliteConnection($"Data Source={path};Mode=ReadOnly"))
+        // Make sure this really is a shop database, not some other SQLite file, nor a file that
+        // SQLite cannot open at all.
+        long companyTables;
+        try
         {
+            using var probe = new SqliteConnection($"Data Source={path};Mode=ReadOnly");
             probe.Open();
             using var check = probe.CreateCommand();
             check.CommandText =
                 "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = 'company'";
-            // Only a file with a company table is accepted, and this is checked before anything
-            // here is cleared. The file is opened read-only, so the check cannot change it.
-            if ((long)(check.ExecuteScalar() ?? 0L) != 1)
-                throw new ShopDataException("That file is not a Quote Guru shop database.");
+            companyTables = (long)(check.ExecuteScalar() ?? 0L);
         }
+        catch (SqliteException)
+        {
+            companyTables = 0;
+        }
+        // Only a file with a company table is accepted, and this is checked before anything
+        // here is cleared. The file is opened read-only, so the check cannot change it.
+        if (companyTables != 1)
+            throw new ShopDataException("That file is not a Quote Guru shop database.");
 
         using var source = new SqliteConnection($"Data Source={path};Mode=ReadOnly");
         source.Open();
+        // A backup from before lead_business_days kept its lead times as text on its lines.
+        bool textLeadTimes = !SourceColumns(source, "quotes").Contains("lead_business_days");
 
         using var tx = _connection.BeginTransaction();
         // Children are cleared before parents (steps, parts, links and lines before quotes,
@@ -1456,6 +1472,8 @@ public sealed partial class ShopDatabase : IDisposable
 
         tx.Commit();
 
+        if (textLeadTimes)
+            ConvertLeadTimes();
         // A backup from an older build may not carry everything this build expects. Its machines
         // are linked to their processes first, as on start, so its old lines migrate the same way.
         EnsureDefaultMachineProcesses();

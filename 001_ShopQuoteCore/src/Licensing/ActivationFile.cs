@@ -84,7 +84,7 @@ public static class ActivationFile
             // wrong-product messages only appear for genuinely signed files.
             if (!verifier.VerifySignature(signature))
             {
-                error = "This activation file is not from LANVEMEX Rapid.";
+                error = "This activation file is not from Quote Guru.";
                 return false;
             }
 

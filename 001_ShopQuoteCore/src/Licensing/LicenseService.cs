@@ -41,7 +41,9 @@ public sealed class LicenseService
                 record.LastCheckUtc, overdue);
         }
 
-        return daysLeft > 0
+        // A clock that reads earlier than the trial's start (set back, or the start moved ahead)
+        // gets no trial.
+        return daysLeft > 0 && now >= record.TrialStartedUtc
             ? new LicenseStatus(LicensePhase.Trial, true, daysLeft,
                 daysLeft == 1 ? "Trial · 1 day left" : $"Trial · {daysLeft} days left", "", null)
             : new LicenseStatus(LicensePhase.Locked, false, 0, "Trial ended", "", null);
@@ -153,7 +155,7 @@ public sealed class LicenseService
     }
 
     /// <summary>
-    /// The stored record with the trial start set to the earliest known one (anchor, record, or
+    /// The stored record with the trial start set to the earliest known one (anchor or record, or
     /// now on first run), written back to both where it differs.
     /// </summary>
     private LicenseRecord Load()
@@ -166,9 +168,8 @@ public sealed class LicenseService
             known = anchored;
         }
 
-        // A start later than now counts from now, so a date moved ahead does not extend the trial.
-        var now = _time.GetUtcNow();
-        var start = known is null || known > now ? now : known.Value;
+        // A known start is kept as it is; Current() locks while the clock reads earlier than it.
+        var start = known ?? _time.GetUtcNow();
         if (record.TrialStartedUtc != start)
         {
             record.TrialStartedUtc = start;

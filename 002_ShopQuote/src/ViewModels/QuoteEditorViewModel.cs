@@ -47,11 +47,6 @@ public partial class QuoteEditorViewModel : ViewModelBase
     /// </summary>
     private int _editingStepIndex = -1;
 
-    /// <summary>
-    /// Copy of the row being edited, so REMOVE can put it back.
-    /// </summary>
-    private QuotePartStep? _editingStepSnapshot;
-
     private bool _pickingProcess;
     private readonly bool _canChange;
     private Action? _pendingLeave;
@@ -253,7 +248,6 @@ public partial class QuoteEditorViewModel : ViewModelBase
         ShowComposer = true;
         _editIndex = -1;
         _editingStepIndex = -1;
-        _editingStepSnapshot = null;
         _pickingProcess = true;
         ClearDraft();
         CollapseHeaderIfReady();
@@ -277,7 +271,6 @@ public partial class QuoteEditorViewModel : ViewModelBase
         else
             _draftSteps.Add(step);
         _editingStepIndex = -1;
-        _editingStepSnapshot = null;
         _pickingProcess = false;
         ClearStepFields();
         RefreshDraftSteps();
@@ -287,14 +280,8 @@ public partial class QuoteEditorViewModel : ViewModelBase
 
     [RelayCommand]
     private void RemoveProcess() {
-        // Only an edited row is restored from its snapshot. A new step that was never committed is
-        // simply dropped.
-        if (_editingStepIndex >= 0 && _editingStepSnapshot is not null) {
-            var index = Math.Clamp(_editingStepIndex, 0, _draftSteps.Count);
-            _draftSteps.Insert(index, _editingStepSnapshot);
-        }
+        // The open row, edited or new, is dropped: an edited row already left the list.
         _editingStepIndex = -1;
-        _editingStepSnapshot = null;
         _pickingProcess = false;
         ClearStepFields();
         RefreshDraftSteps();
@@ -341,7 +328,6 @@ public partial class QuoteEditorViewModel : ViewModelBase
             _parts.Add(part);
         _editIndex = -1;
         _editingStepIndex = -1;
-        _editingStepSnapshot = null;
         _pickingProcess = false;
         ShowComposer = false;
         ShowAddPart = false;
@@ -499,7 +485,6 @@ public partial class QuoteEditorViewModel : ViewModelBase
         ShowComposer = true;
         _pickingProcess = false;
         _editingStepIndex = -1;
-        _editingStepSnapshot = null;
         Recalculate();
         RefreshQuoteChrome();
         SetStatus("Editing this line item. Press SAVE LINE ITEM when done.", false);
@@ -771,8 +756,12 @@ public partial class QuoteEditorViewModel : ViewModelBase
         foreach (var part in _parts) {
             builder.Append(part.PartNumber).Append(',').Append(part.Description).Append(',').Append(part.Quantity).Append(',');
             builder.Append(part.MaterialGrade).Append(',').Append(part.MaterialCost).Append(',').Append(part.MaterialCostBasis).Append(',');
-            // Steps enter only through their labels.
-            foreach (var step in part.Steps) builder.Append(StepLabel(step)).Append('/');
+            // Steps enter through their labels and priced values.
+            foreach (var step in part.Steps) {
+                builder.Append(StepLabel(step)).Append(',').Append(step.ShopRate).Append(',').Append(step.SetupHours).Append(',');
+                builder.Append(step.RunHoursPerPiece).Append(',').Append(step.SetupMaterials).Append(',');
+                builder.Append(step.InternalCost).Append(',').Append(step.InternalCostBasis).Append('/');
+            }
             builder.Append(';');
         }
         return builder.ToString();
@@ -793,16 +782,13 @@ public partial class QuoteEditorViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Lifts a saved process row into the step fields. The row leaves the list while it is open,
-    /// and a snapshot is kept so REMOVE can put it back. Nothing happens while another process is
+    /// Lifts a saved process row into the step fields. The row leaves the list while it is open:
+    /// SAVE PROCESS puts it back, REMOVE PROCESS drops it. Nothing happens while another process is
     /// already open.
     /// </summary>
     private void EditDraftStep(int index) {
         if (SelectedProcess is not null || index < 0 || index >= _draftSteps.Count) return;
-        // Two copies: one fills the fields, the other is the untouched snapshot, so field edits
-        // never reach the restored row.
         var step = CloneStep(_draftSteps[index]);
-        _editingStepSnapshot = CloneStep(step);
         _editingStepIndex = index;
         _draftSteps.RemoveAt(index);
         _pickingProcess = false;
@@ -813,8 +799,7 @@ public partial class QuoteEditorViewModel : ViewModelBase
         if (SelectedProcess is null) {
             _draftSteps.Insert(Math.Clamp(_editingStepIndex, 0, _draftSteps.Count), step);
             _editingStepIndex = -1;
-            _editingStepSnapshot = null;
-            RefreshDraftSteps();
+                RefreshDraftSteps();
             SetStatus("That process is no longer in the library.", true);
         }
     }
