@@ -799,7 +799,7 @@ public partial class QuoteEditorViewModel : ViewModelBase
         if (SelectedProcess is null) {
             _draftSteps.Insert(Math.Clamp(_editingStepIndex, 0, _draftSteps.Count), step);
             _editingStepIndex = -1;
-                RefreshDraftSteps();
+            RefreshDraftSteps();
             SetStatus("That process is no longer in the library.", true);
         }
     }
