@@ -13,8 +13,7 @@ public sealed class MigrationTests : IDisposable
 
     // A shop file as an older build left it: quote 1 holds quote_lines rows and no parts, its lead
     // time is text on those lines (no quotes.lead_business_days), and no machine is linked to a
-    // process yet. Seeded ids: machine 1 is Mill 1 (95/h), processes
-    // 1 Deburr and 2 Powder Coat.
+    // process yet. Seeded ids: machine 1 is Mill 1 (95/h), processes 1 Deburr and 2 Powder Coat.
     string OldShop()
     {
         string path = Path.Combine(_dir, "old.db");

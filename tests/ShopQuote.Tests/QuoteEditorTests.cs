@@ -41,7 +41,7 @@ public sealed class QuoteEditorTests : IDisposable
         editor.DraftSetupMaterials = 30;
         editor.CommitProcessCommand.Execute(null);
         editor.SelectedProcess = editor.Processes.First(p => p.Name == "Deburr");
-        editor.DraftSetupHours = 0.5m;
+        editor.DraftRunHours = 0.1m;
         editor.CommitProcessCommand.Execute(null);
         editor.CompletePartCommand.Execute(null);
         editor.SaveCommand.Execute(null);
