@@ -58,7 +58,7 @@ public sealed class QuoteEditorTests : IDisposable
     }
 
     [Fact]
-    public void BuiltQuoteSavesWithItsNumberAndTheListShowsTheEditorTotal()
+    public async Task BuiltQuoteSavesWithItsNumberAndTheListShowsTheEditorTotal()
     {
         var editor = NewEditor();
         var number = editor.Number;
@@ -72,6 +72,14 @@ public sealed class QuoteEditorTests : IDisposable
         Assert.Equal(editor.SellTotalLabel, row.SellLabel);
         Assert.Equal("Internal cost " + editor.InternalCostLabel, row.CostLabel);
         Assert.NotEqual("$0.00", editor.SellTotalLabel);
+
+        // A PDF folder the account may not write to (a folder at the PDF's name does that even for
+        // root): the export says why.
+        _database.SetPdfFolder(_folder);
+        Directory.CreateDirectory(Path.Combine(_folder, number + ".pdf"));
+        var reopened = new QuoteEditorViewModel(_database, new AvaloniaUserFiles(), _navigator, editor.QuoteId, true);
+        await reopened.ExportPdfCommand.ExecuteAsync(null);
+        Assert.StartsWith("Access to the path", reopened.StatusMessage);
     }
 
     [Fact]

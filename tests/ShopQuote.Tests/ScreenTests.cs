@@ -69,6 +69,8 @@ public sealed class ScreenTests : IDisposable
 
         screen.Name = "Bayside Marine";
         screen.SaveCommand.Execute(null);
+        // A save after the first Delete press disarms it, on every library screen.
+        screen.DeleteCommand.Execute(null);
         screen.Phone = "415-555-0101";
         screen.SaveCommand.Execute(null);
         Assert.Equal(2, screen.Customers.Count);
@@ -99,6 +101,7 @@ public sealed class ScreenTests : IDisposable
 
         screen.Grade = "304 SS";
         screen.SaveCommand.Execute(null);
+        screen.DeleteCommand.Execute(null);
         screen.Grade = "304L SS";
         screen.SaveCommand.Execute(null);
         Assert.Equal(["304L SS", "T6061"], screen.Materials.Select(m => m.Title));
@@ -123,12 +126,14 @@ public sealed class ScreenTests : IDisposable
 
         screen.Nickname = "Mill 2";
         screen.SaveCommand.Execute(null);
+        screen.DeleteCommand.Execute(null);
         screen.ShopRate = 120;
         screen.SaveCommand.Execute(null);
         Assert.Equal("With 20% overhead, this machine's hourly is $144.00.", screen.HourlyCaption);
         Assert.Equal(120, _database.GetMachines().Single(m => m.Nickname == "Mill 2").ShopRate);
 
         screen.DeleteCommand.Execute(null);
+        Assert.Equal(3, screen.Machines.Count);
         screen.DeleteCommand.Execute(null);
         Assert.Equal(2, screen.Machines.Count);
         Assert.DoesNotContain(_database.GetMachines(), m => m.Nickname == "Mill 2");
@@ -149,6 +154,7 @@ public sealed class ScreenTests : IDisposable
         screen.MachinePicks[0].IsSelected = true;
         Assert.False(screen.CanUseProcessRate);
         screen.SaveCommand.Execute(null);
+        screen.DeleteCommand.Execute(null);
         Assert.Equal([screen.MachinePicks[0].Machine.Id], _database.GetPostProcesses().Single(p => p.Name == "Anodize").MachineIds);
 
         screen.MachinePicks[0].IsSelected = false;
@@ -161,6 +167,7 @@ public sealed class ScreenTests : IDisposable
         Assert.True(saved.PricingVaries && !saved.UsesMachines && saved.MachineIds.Count == 0);
 
         screen.DeleteCommand.Execute(null);
+        Assert.Contains(_database.GetPostProcesses(), p => p.Name == "Anodize");
         screen.DeleteCommand.Execute(null);
         Assert.DoesNotContain(_database.GetPostProcesses(), p => p.Name == "Anodize");
     }
@@ -185,6 +192,15 @@ public sealed class ScreenTests : IDisposable
         screen.UploadLogoCommand.Execute(null);
         Assert.Equal("Use a PNG or JPEG logo.", screen.StatusMessage);
         Assert.Null(_database.GetLogo());
+
+        // A damaged PNG: the signature, then bytes that are no image. Skia decodes, as in the program.
+        Avalonia.Skia.SkiaPlatform.Initialize();
+        files.Image = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, .. "damaged"u8];
+        screen.UploadLogoCommand.Execute(null);
+        Assert.Null(_database.GetLogo());
+        // One stored by an earlier build still lets the screen open, with Remove logo.
+        _database.SaveLogo(files.Image);
+        Assert.True(new CompanyViewModel(_database, files, () => { }).HasLogo);
     }
 
     [Fact]
@@ -222,6 +238,15 @@ public sealed class ScreenTests : IDisposable
         await screen.ImportDatabaseCommand.ExecuteAsync(null);
         Assert.Equal("Imported the shop database.", screen.StatusMessage);
         Assert.Single(_database.GetCustomers());
+
+        // A path the account may not write to or read (a folder does that even for root) shows why.
+        files.Path = _folder;
+        await screen.ExportSelectedCommand.ExecuteAsync(null);
+        Assert.StartsWith("Access to the path", screen.StatusMessage);
+        await screen.ExportDatabaseCommand.ExecuteAsync(null);
+        Assert.Contains("unable to open database file", screen.StatusMessage);
+        await screen.ImportSelectedCommand.ExecuteAsync(null);
+        Assert.StartsWith("Access to the path", screen.StatusMessage);
     }
 
     internal sealed class Navigator : IAppNavigator

@@ -87,12 +87,14 @@ namespace ShopQuote.ViewModels
                 {
                     return;
                 }
-                // Only the leading signature bytes are checked. The image is not decoded here.
-                if (!IsPngOrJpeg(bytes))
+                // The leading signature bytes are checked, then the whole image is decoded, so a
+                // damaged file is refused before it is stored.
+                if (!IsPngOrJpeg(bytes) || Decode(bytes) is not { } decoded)
                 {
                     SetStatus("Use a PNG or JPEG logo.", isError: true);
                     return;
                 }
+                decoded.Dispose();
                 // Saving comes before the preview update, so a failed save leaves the old preview
                 // in place.
                 _database.SaveLogo(bytes);
@@ -166,15 +168,29 @@ namespace ShopQuote.ViewModels
             _logoPreview = null;
             if (bytes != null && bytes.Length > 0)
             {
-                // Bitmap reads the stream while it is constructed, so the stream can close right
-                // after.
-                using var stream = new MemoryStream(bytes);
-                _logoPreview = new Bitmap(stream);
+                // A stored logo that does not decode shows no preview, so the screen still opens
+                // and Remove logo can clear it.
+                _logoPreview = Decode(bytes);
             }
             // An empty array counts as no logo.
             HasLogo = bytes != null && bytes.Length > 0;
             // LogoPreview wraps a plain field, so its change has to be raised by hand.
             OnPropertyChanged(nameof(LogoPreview));
+        }
+
+        private static Bitmap? Decode(byte[] bytes)
+        {
+            try
+            {
+                // Bitmap reads the stream while it is constructed, so the stream can close right
+                // after.
+                using var stream = new MemoryStream(bytes);
+                return new Bitmap(stream);
+            }
+            catch (ArgumentException)
+            {
+                return null;
+            }
         }
 
         private static bool IsPngOrJpeg(byte[] bytes)

@@ -70,8 +70,10 @@ public partial class CustomersViewModel : ViewModelBase
             });
             Reload();
             // This selection runs outside _loading, so the form is refilled and the status
-            // cleared. "Saved." must therefore be set after it.
+            // cleared. "Saved." must therefore be set after it. For a saved customer, Reload has
+            // already selected the same row quietly, so an armed delete is disarmed here.
             Selected = Customers.FirstOrDefault(customer => customer.Id == id);
+            ConfirmDelete = false;
             SetStatus("Saved.");
         }
         catch (ShopDataException ex) { SetStatus(ex.Message, true); }

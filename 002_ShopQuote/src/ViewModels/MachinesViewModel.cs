@@ -114,8 +114,10 @@ public partial class MachinesViewModel : ViewModelBase
             Reload();
             // The status must be set after this selection, because OnSelectedChanged clears it
             // when the selection changes. With nothing selected the Id is 0, and the returned id
-            // locates the freshly built row.
+            // locates the freshly built row. For a saved machine, Reload has already selected the
+            // same row quietly, so an armed delete is disarmed here.
             Selected = Machines.FirstOrDefault(row => row.Machine.Id == id);
+            ConfirmDelete = false;
             SetStatus("Saved. Quotes that already picked this machine keep the rate they snapshotted.", false);
         }
         catch (ShopDataException exception)

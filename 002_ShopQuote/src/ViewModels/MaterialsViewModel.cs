@@ -76,8 +76,10 @@ public partial class MaterialsViewModel : ViewModelBase
             });
             Reload();
             // May run OnSelectedChanged, which clears the status, so the saved message must be set
-            // after this.
+            // after this. For a saved grade, Reload has already selected the same row quietly, so
+            // an armed delete is disarmed here.
             Selected = Materials.FirstOrDefault(row => row.Material.Id == id);
+            ConfirmDelete = false;
             SetStatus(
                 "Saved. The cost per part is entered on each machining line.",
                 false);

@@ -186,8 +186,9 @@ public partial class PostProcessesViewModel : ViewModelBase
             Reload();
             // For a new process, this assignment runs OnSelectedChanged and fills the form. For an
             // existing one, Reload has already restored the same row quietly, so the generated
-            // setter sees no change.
+            // setter sees no change. An armed delete is therefore disarmed here.
             Selected = Processes.FirstOrDefault(row => row.Process.Id == savedId);
+            ConfirmDelete = false;
             SetStatus("Saved. Quotes that already picked this process keep the rate and pricing flag they snapshotted.");
         }
         catch (ShopDataException ex)

@@ -313,7 +313,10 @@ public partial class QuoteEditorViewModel : ViewModelBase
             SetStatus(error, true);
             return;
         }
-        if (pendingStep is not null) _draftSteps.Add(pendingStep);
+        // A row opened for editing goes back at its old position, as SAVE PROCESS puts it.
+        if (pendingStep is not null)
+            _draftSteps.Insert(_editingStepIndex >= 0 && _editingStepIndex <= _draftSteps.Count
+                ? _editingStepIndex : _draftSteps.Count, pendingStep);
         if (_draftSteps.Count == 0) {
             SetStatus("Add a process to this line item.", true);
             return;
@@ -429,7 +432,8 @@ public partial class QuoteEditorViewModel : ViewModelBase
             SetStatus(saved
                 ? "Saved " + quote.Number + " and exported the customer PDF."
                 : "Saved " + quote.Number + ". PDF export was cancelled.", false);
-        } catch (Exception ex) when (ex is ShopDataException or InvalidOperationException) {
+        } catch (Exception ex) when (ex is ShopDataException or InvalidOperationException or IOException
+                                       or UnauthorizedAccessException) {
             SetStatus(ex.Message, true);
         }
     }

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.Data.Sqlite;
 using ShopQuote.Core.Data;
 using ShopQuote.Core.Domain;
 using ShopQuote.Services;
@@ -167,7 +168,9 @@ public partial class SetupViewModel : ViewModelBase
             _database.ExportBackup(path);
             SetStatus("Exported the shop database. It includes company, customers, materials, machining, processes, and quotes.", false);
         }
-        catch (Exception ex) when (ex is ShopDataException or IOException) { SetStatus(ex.Message, true); }
+        // A location the account may not write to throws UnauthorizedAccessException, or
+        // SqliteException when SQLite cannot create the file there.
+        catch (Exception ex) when (ex is ShopDataException or IOException or UnauthorizedAccessException or SqliteException) { SetStatus(ex.Message, true); }
     }
 
     [RelayCommand]
@@ -291,7 +294,7 @@ public partial class SetupViewModel : ViewModelBase
             await File.WriteAllTextAsync(path, JsonSerializer.Serialize(value, JsonOptions));
             SetStatus("Exported " + label + ".", false);
         }
-        catch (Exception ex) when (ex is IOException or ShopDataException) { SetStatus(ex.Message, true); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ShopDataException) { SetStatus(ex.Message, true); }
     }
 
     private async Task ImportJsonAsync<T>(string label, Action<T> apply)
@@ -310,7 +313,7 @@ public partial class SetupViewModel : ViewModelBase
             SetStatus("Imported " + label + ". Existing quotes keep the snapshots they already stored.", false);
         }
         catch (Exception ex) when (ex is
-            IOException or ShopDataException or System.Text.Json.JsonException or FormatException)
+            IOException or UnauthorizedAccessException or ShopDataException or System.Text.Json.JsonException or FormatException)
         {
             SetStatus(ex.Message, true);
         }
