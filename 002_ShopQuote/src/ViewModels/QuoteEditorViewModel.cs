@@ -432,8 +432,7 @@ public partial class QuoteEditorViewModel : ViewModelBase
             SetStatus(saved
                 ? "Saved " + quote.Number + " and exported the customer PDF."
                 : "Saved " + quote.Number + ". PDF export was cancelled.", false);
-        } catch (Exception ex) when (ex is ShopDataException or InvalidOperationException or IOException
-                                       or UnauthorizedAccessException) {
+        } catch (Exception ex) when (ex is ShopDataException or InvalidOperationException or UnauthorizedAccessException) {
             SetStatus(ex.Message, true);
         }
     }
