@@ -895,3 +895,59 @@ public partial class QuoteEditorViewModel : ViewModelBase
         ShowMachineFields = value is not null;
     }
 }
+
+public sealed class BasisChoice(string label, CostBasis basis)
+{
+    public string Label { get; } = label;
+    public CostBasis Basis { get; } = basis;
+}
+
+/// <summary>
+/// A machine choice for the per-part picker. The label carries the shop rate
+/// because the rate is what changes the cost math when the part is re-routed.
+/// </summary>
+public sealed class MachineOption
+{
+    public required Machine Machine { get; init; }
+    public required string Label { get; init; }
+
+    public static MachineOption From(Machine machine)
+    {
+        // A blank brand/model is left out, so the label is just the nickname followed by the rate.
+        var name = string.IsNullOrWhiteSpace(machine.BrandAndModel)
+            ? machine.Nickname
+            : $"{machine.Nickname} · {machine.BrandAndModel}";
+        return new MachineOption
+        {
+            Machine = machine,
+            Label = $"{name} · {MoneyFormat.Dollars(machine.ShopRate)}/hr",
+        };
+    }
+}
+
+/// <summary>
+/// One process step on the quote draft: a label plus the edit affordance, with
+/// the availability decided by the draft.
+/// </summary>
+public partial class DraftStepRow : ObservableObject
+{
+    public required string Label { get; init; }
+    public IRelayCommand? EditCommand { get; set; }
+    [ObservableProperty] private bool canEdit;
+}
+
+/// <summary>
+/// One quote-part line on the quote draft: the headline, then the price and the
+/// optional NRE on separate lines, then the edit affordance.
+/// </summary>
+public sealed class QuotePartCard
+{
+    public required QuotePart Part { get; init; }
+    public required string Title { get; init; }
+    public required string PriceLabel { get; init; }
+    public required string NreLabel { get; init; }
+    public required bool HasNre { get; init; }
+    public bool CanMutate { get; init; }
+    public IRelayCommand? EditCommand { get; set; }
+    public IRelayCommand? RemoveCommand { get; set; }
+}
