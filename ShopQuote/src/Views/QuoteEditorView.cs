@@ -15,7 +15,7 @@ public partial class QuoteEditorView : UserControl
 {
     public QuoteEditorView()
     {
-        // Builds the layout in code (QuoteEditorView.axaml.g.cs); named controls exist only afterwards.
+        // Builds the layout in code (QuoteEditorView.Layout.cs); named controls exist only afterwards.
         BuildLayout();
     }
 

@@ -14,12 +14,12 @@ namespace ShopQuote.Views
 {
     public partial class QuoteEditorView : UserControl
     {
-        private static readonly IBrush WarningBrush = new ImmutableSolidColorBrush(4287380015U);
-        private static readonly IBrush FooterNoteBrush = new ImmutableSolidColorBrush(4287609248U);
+        private static readonly IBrush WarningBrush = new ImmutableSolidColorBrush(0xFF8C3A2F);
+        private static readonly IBrush FooterNoteBrush = new ImmutableSolidColorBrush(0xFF8FB9A0);
 
         private void BuildLayout()
         {
-            Background = new ImmutableSolidColorBrush(4293188814U);
+            Background = new ImmutableSolidColorBrush(0xFFE4DCCE);
 
             var root = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto") };
             root.Children.Add(BuildHeader());
@@ -96,7 +96,7 @@ namespace ShopQuote.Views
                 Child = new StackPanel { Spacing = 8, Children = { statusText, confirmDiscard } }
             };
             statusBanner.Classes.Add("banner");
-            statusBanner.BindClass("error", new Binding("StatusIsError"), null);
+            statusBanner.BindClass("error", new Binding("StatusIsError"), null!);
             statusBanner.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
 
             var errorText = BoundText("MarginWarning");
@@ -109,7 +109,7 @@ namespace ShopQuote.Views
             var header = new Border
             {
                 Padding = new Thickness(28, 22, 28, 16),
-                BorderBrush = new ImmutableSolidColorBrush(4293188040U),
+                BorderBrush = new ImmutableSolidColorBrush(0xFFE4D9C8),
                 BorderThickness = new Thickness(0, 0, 0, 1),
                 Child = new StackPanel
                 {
@@ -500,7 +500,7 @@ namespace ShopQuote.Views
         {
             var internalTotal = BoundText("InternalCostLabel");
             internalTotal.FontSize = 20;
-            internalTotal.Foreground = new ImmutableSolidColorBrush(4294373863U);
+            internalTotal.Foreground = new ImmutableSolidColorBrush(0xFFF6F1E7);
 
             var internalColumn = new StackPanel
             {
@@ -513,7 +513,7 @@ namespace ShopQuote.Views
                         Text = "TOTAL INTERNAL COSTS",
                         FontSize = 11,
                         FontWeight = FontWeight.SemiBold,
-                        Foreground = new ImmutableSolidColorBrush(4288911494U),
+                        Foreground = new ImmutableSolidColorBrush(0xFFA39886),
                         LetterSpacing = 1.1
                     },
                     internalTotal,
@@ -521,7 +521,7 @@ namespace ShopQuote.Views
                     {
                         Text = "Internal Visibility Only",
                         FontSize = 12,
-                        Foreground = new ImmutableSolidColorBrush(4286214500U)
+                        Foreground = new ImmutableSolidColorBrush(0xFF7A7164)
                     }
                 }
             };
@@ -529,7 +529,7 @@ namespace ShopQuote.Views
             var quoteTotal = BoundText("SellTotalLabel");
             quoteTotal.FontSize = 32;
             quoteTotal.FontWeight = FontWeight.SemiBold;
-            quoteTotal.Foreground = new ImmutableSolidColorBrush(4290241224U);
+            quoteTotal.Foreground = new ImmutableSolidColorBrush(0xFFB7E2C8);
             quoteTotal.HorizontalAlignment = HorizontalAlignment.Right;
 
             var totalColumn = new StackPanel
@@ -543,7 +543,7 @@ namespace ShopQuote.Views
                         Text = "QUOTE TOTAL",
                         FontSize = 11,
                         FontWeight = FontWeight.SemiBold,
-                        Foreground = new ImmutableSolidColorBrush(4291343498U),
+                        Foreground = new ImmutableSolidColorBrush(0xFFC8B48A),
                         LetterSpacing = 1.1,
                         HorizontalAlignment = HorizontalAlignment.Right
                     },
@@ -568,7 +568,7 @@ namespace ShopQuote.Views
 
             var footer = new Border
             {
-                Background = new ImmutableSolidColorBrush(4280031509U),
+                Background = new ImmutableSolidColorBrush(0xFF1C1915),
                 Padding = new Thickness(28, 16, 28, 16),
                 Child = new Grid
                 {
