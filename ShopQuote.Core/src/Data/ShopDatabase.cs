@@ -1281,28 +1281,28 @@ public sealed partial class ShopDatabase : IDisposable
             FROM quote_parts
             ORDER BY quote_id, sort_order, id
             """);
-        using var reader2 = parts.ExecuteReader();
-        while (reader2.Read())
+        using var partReader = parts.ExecuteReader();
+        while (partReader.Read())
         {
-            long quoteId = reader2.GetInt64(1);
+            long quoteId = partReader.GetInt64(1);
             if (!byQuote.TryGetValue(quoteId, out var list))
             {
                 list = [];
                 byQuote[quoteId] = list;
             }
 
-            long partId = reader2.GetInt64(0);
+            long partId = partReader.GetInt64(0);
             list.Add(new QuotePart
             {
                 Id = partId,
-                SortOrder = reader2.GetInt32(2),
-                PartNumber = reader2.GetString(3),
-                Description = reader2.GetString(4),
-                Quantity = reader2.GetInt32(5),
-                MaterialId = reader2.IsDBNull(6) ? null : reader2.GetInt64(6),
-                MaterialGrade = reader2.GetString(7),
-                MaterialCost = ParseDecimal(reader2.GetString(8)),
-                MaterialCostBasis = reader2.GetString(9) == "total"
+                SortOrder = partReader.GetInt32(2),
+                PartNumber = partReader.GetString(3),
+                Description = partReader.GetString(4),
+                Quantity = partReader.GetInt32(5),
+                MaterialId = partReader.IsDBNull(6) ? null : partReader.GetInt64(6),
+                MaterialGrade = partReader.GetString(7),
+                MaterialCost = ParseDecimal(partReader.GetString(8)),
+                MaterialCostBasis = partReader.GetString(9) == "total"
                     ? CostBasis.Total
                     : CostBasis.PerPart,
                 Steps = stepsByPart.TryGetValue(partId, out var steps) ? steps : []

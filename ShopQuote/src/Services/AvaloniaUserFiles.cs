@@ -2,8 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;
-using ShopQuote.Core.Licensing;
-using ShopQuote.Services;
 
 namespace ShopQuote.Services;
 

@@ -23,39 +23,39 @@ namespace ShopQuote.ViewModels
         private string _licenseKey = "";
 
         [ObservableProperty]
-        private System.String _headline = "";
+        private string _headline = "";
 
         [ObservableProperty]
-        private System.String _detail = "";
+        private string _detail = "";
 
         [ObservableProperty]
-        private System.String _statusMessage = "";
+        private string _statusMessage = "";
 
         [ObservableProperty]
-        private System.Boolean _statusIsError;
+        private bool _statusIsError;
 
         [ObservableProperty]
-        private System.Boolean _hasStatus;
+        private bool _hasStatus;
 
         [ObservableProperty]
-        private System.Boolean _canActivate;
+        private bool _canActivate;
 
         [ObservableProperty]
-        private System.Boolean _canDeactivate;
+        private bool _canDeactivate;
 
         [ObservableProperty]
-        private System.Boolean _confirmDeactivate;
+        private bool _confirmDeactivate;
 
         [ObservableProperty]
-        private System.Boolean _confirmReset;
-
-        // Text that the button is currently using.
-        [ObservableProperty]
-        private System.String _deactivateLabel = "Deactivate this PC";
+        private bool _confirmReset;
 
         // Text that the button is currently using.
         [ObservableProperty]
-        private System.String _resetLabel = "Reset this PC";
+        private string _deactivateLabel = "Deactivate this PC";
+
+        // Text that the button is currently using.
+        [ObservableProperty]
+        private string _resetLabel = "Reset this PC";
 
         [RelayCommand]
         private async Task ActivateAsync()
@@ -67,18 +67,18 @@ namespace ShopQuote.ViewModels
             var error = await _license.ActivateAsync(LicenseKey);
             // Status is re-read after the await, even on error, because the call may have changed
             // the stored state.
-            var s = _license.Current();
+            var status = _license.Current();
 
             if (error == null)
             {
                 // The key is cleared only on success, so a failed key stays in the box for
                 // correcting.
                 LicenseKey = "";
-                Apply(s, "This PC is activated. Quoting keeps working offline.");
+                Apply(status, "This PC is activated. Quoting keeps working offline.");
             }
             else
             {
-                Apply(s, error, isError: true);
+                Apply(status, error, isError: true);
             }
 
             // Runs after every attempt, successful or not.
@@ -105,9 +105,9 @@ namespace ShopQuote.ViewModels
             // Disarmed after the call whether it failed or not, so a retry needs two clicks again.
             ConfirmDeactivate = false;
             DeactivateLabel = "Deactivate this PC";
-            var s = _license.Current();
+            var status = _license.Current();
 
-            Apply(s, error ?? "This PC is deactivated. The seat is free.", isError: error != null);
+            Apply(status, error ?? "This PC is deactivated. The seat is free.", isError: error != null);
             _onChanged();
         }
 

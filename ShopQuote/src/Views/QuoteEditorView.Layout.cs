@@ -127,10 +127,7 @@ namespace ShopQuote.Views
             {
                 HorizontalAlignment = HorizontalAlignment.Left,
                 ItemsPanel = new FuncTemplate<Panel?>(() =>
-                {
-                    var cardGrid = new WrapPanel { Name = "QuoteCardWrap", ItemSpacing = 20, LineSpacing = 10 };
-                    return cardGrid;
-                }),
+                    new WrapPanel { Name = "QuoteCardWrap", ItemSpacing = 20, LineSpacing = 10 }),
                 ItemTemplate = QuotePartCardTemplate()
             };
             partCards.Bind(ItemsControl.ItemsSourceProperty, new Binding("Parts"));
